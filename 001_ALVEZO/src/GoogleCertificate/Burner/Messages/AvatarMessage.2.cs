@@ -1,0 +1,28 @@
+using ALVEZO.GoogleCertificate.Burner.Logic;
+
+namespace ALVEZO.GoogleCertificate.Burner.Messages
+{
+	public enum AvatarMessageState
+	{
+		Initialised,
+		Populated
+	}
+
+	public enum AvatarMessageType
+	{
+		Message,
+		GetPrompt,
+		TryLogin,
+		GetValues,
+		SetValues,
+		GetSerialNumber,
+		SetSerialNumber,
+		GetMACAddress,
+		SetMACAddress,
+		CopyCertificate,
+		StopStreamSDK,
+		InstallPrivateKey,
+		TidyAndRestart
+	}
+
+}
