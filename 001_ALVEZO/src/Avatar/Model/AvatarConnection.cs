@@ -134,19 +134,20 @@ namespace ALVEZO.Avatar.Model
                                 char[] separator = { '|' };
                                 string[] splitTest = test.Split(separator);
 
-                                testOK = false;
+                                bool passed = false;
 
                                 foreach (string orTest in splitTest)
                                 {
                                     if (result.Output.IndexOf(orTest) > -1)
                                     {
-                                        testOK = true;
+                                        passed = true;
                                         break;
                                     }
                                 }
 
-                                if (testOK == false)
+                                if (passed == false)
                                 {
+                                    testOK = false;
                                     detail = detail + "Expected: " + test + Environment.NewLine;
                                 }
                             }
@@ -183,6 +184,7 @@ namespace ALVEZO.Avatar.Model
             else
             {
                 this.LogError("Session not connected");
+                success = false;
             }
 
             return success;
@@ -312,6 +314,7 @@ namespace ALVEZO.Avatar.Model
             else
             {
                 this.LogError("Session not connected");
+                success = false;
             }
 
             return success;

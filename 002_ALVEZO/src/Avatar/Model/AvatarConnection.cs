@@ -145,18 +145,19 @@ namespace ALVEZO.Avatar.Model
                             foreach (string test in tests)
                             {
                                 var search = test.Split('|');
-                                success = false;
+                                bool passed = false;
                                 foreach (var s in search)
                                 {
                                     if (result.Output.IndexOf(s) > -1)
                                     {
-                                        success = true;
+                                        passed = true;
                                         break;
                                     }
                                 }
 
-                                if (!success)
+                                if (!passed)
                                 {
+                                    success = false;
                                     error += "Expected: " + test + Environment.NewLine;
                                 }
                             }
@@ -192,6 +193,7 @@ namespace ALVEZO.Avatar.Model
             else
             {
                 LogError("Session not connected");
+                ret = false;
             }
 
             return ret;
@@ -331,6 +333,7 @@ namespace ALVEZO.Avatar.Model
             else
             {
                 LogError("Session not connected");
+                ret = false;
             }
 
             return ret;

@@ -132,7 +132,7 @@ namespace ALVEZO.SerialNumber.Burner
 				}), null);
 			}
 		}
-        private void LogMessage(object sender, Avatar.Model.AvatarConnectionMessageEventArgs e)
+        public void LogMessage(object sender, Avatar.Model.AvatarConnectionMessageEventArgs e)
         {
             LogMessage(e.Message);
         }

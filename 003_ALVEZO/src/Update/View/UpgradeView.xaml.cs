@@ -547,7 +547,7 @@ namespace ALVEZO.Update.View
                 this.MainWindow.Connection.RemovePPKFile();
                 this.MainWindow.Connection.Disconnect();
 
-                if (success && this.MainWindow.Commands.RunState == AvatarCommandState.Success)
+                if (success && this.MainWindow.Commands.RunState == AvatarConnectionRunState.Success)
                 {
                     this.MainWindow.LogMessage("The update has completed successfully");
                 }

@@ -1,9 +1,8 @@
-using ALVEZO.GoogleCertificate.Burner.Logic;
-
 namespace ALVEZO.GoogleCertificate.Burner.Messages
 {
 	public enum AvatarMessageState
 	{
+		Uninitialised,
 		Initialised,
 		Populated
 	}

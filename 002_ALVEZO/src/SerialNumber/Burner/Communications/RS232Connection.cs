@@ -228,18 +228,19 @@ namespace ALVEZO.SerialNumber.Burner.Communications
                 foreach (string test in tests)
                 {
                     var search = test.Split('|');
-                    ret = false;
+                    bool passed = false;
                     foreach (var s in search)
                     {
                         if (output.IndexOf(s) > -1)
                         {
-                            ret = true;
+                            passed = true;
                             break;
                         }
                     }
 
-                    if (!ret)
+                    if (!passed)
                     {
+                        ret = false;
                         error += "Expected: " + test + Environment.NewLine;
                     }
                 }

@@ -2,6 +2,8 @@ using System;
 
 namespace ALVEZO.SerialNumber.Burner.Model
 {
+    public delegate void NumberGeneratorEventHandler(object sender, NumberGeneratorEventArgs e);
+
     /// <summary>
     /// Carries progress. From and To span the serials handled since the previous report.
     /// </summary>
