@@ -115,7 +115,8 @@ namespace WinSCP
 
         public CommandExecutionResult ExecuteCommand(string command)
         {
-            using (SshCommand run = Connected(ssh).RunCommand(command))
+            // WinSCP runs no interactive commands: their input is empty
+            using (SshCommand run = Connected(ssh).RunCommand("exec </dev/null; " + command))
             {
                 return new CommandExecutionResult { IsSuccess = run.ExitStatus == 0, Output = run.Result, ErrorOutput = run.Error };
             }
