@@ -88,5 +88,17 @@ namespace ALVEZO.Tests
             Assert.False(connection.ExecuteCommand("echo", null));
             Assert.False(connection.TransferFile("a", "/tmp/a"));
         }
+
+        [Fact]
+        public void ADeviceShowingAnotherHostKeyIsRefusedAndNoSessionIsKept()
+        {
+            AvatarConnection connection = new AvatarConnection() { HostName = "127.0.0.1", SshHostKeyFingerprint = "ssh-ed25519 255 AAAAC3NzaC1lZDI1NTE5AAAAIPvMH+fJIrWzRnSH2XC" };
+            connection.ExtractPPKFile();
+
+            Assert.False(connection.Connect());
+            Assert.False(connection.Connect()); // the failed session was not kept
+            Assert.False(connection.ExecuteCommand("echo", null));
+            connection.RemovePPKFile();
+        }
     }
 }

@@ -24,7 +24,7 @@ namespace WinSCP
         public string HostName { get; set; }
         public string UserName { get; set; }
         public string Password { get; set; }
-        public bool GiveUpSecurityAndAcceptAnySshHostKey { get; set; }
+        public string SshHostKeyFingerprint { get; set; }
         public TimeSpan Timeout { get; set; }
         public string SshPrivateKeyPath { get; set; }
     }
@@ -80,14 +80,18 @@ namespace WinSCP
 
         public void Open(SessionOptions options)
         {
+            if (string.IsNullOrEmpty(options.SshHostKeyFingerprint))
+            {
+                throw new ArgumentException("SessionOptions.SshHostKeyFingerprint is not set");
+            }
             AuthenticationMethod method = string.IsNullOrEmpty(options.SshPrivateKeyPath)
                 ? (AuthenticationMethod)new PasswordAuthenticationMethod(options.UserName, options.Password)
                 : new PrivateKeyAuthenticationMethod(options.UserName, new PrivateKeyFile(FindFile(options.SshPrivateKeyPath)));
             ConnectionInfo info = new ConnectionInfo(options.HostName, options.UserName, method) { Timeout = options.Timeout };
             ssh = new SshClient(info);
             scp = new ScpClient(info);
-            ssh.HostKeyReceived += (s, e) => e.CanTrust = options.GiveUpSecurityAndAcceptAnySshHostKey;
-            scp.HostKeyReceived += (s, e) => e.CanTrust = options.GiveUpSecurityAndAcceptAnySshHostKey;
+            ssh.HostKeyReceived += (s, e) => e.CanTrust = Matches(options.SshHostKeyFingerprint, e);
+            scp.HostKeyReceived += (s, e) => e.CanTrust = Matches(options.SshHostKeyFingerprint, e);
             try
             {
                 ssh.Connect();
@@ -153,6 +157,15 @@ namespace WinSCP
                 throw new SessionLocalException("Connection has been unexpectedly closed");
             }
             return client;
+        }
+
+        /// <summary>
+        /// A fingerprint is given as "type bits fingerprint" or the fingerprint alone, in SHA-256 (base64) or MD5 (hex) form.
+        /// </summary>
+        private static bool Matches(string fingerprint, Renci.SshNet.Common.HostKeyEventArgs key)
+        {
+            string given = fingerprint.Trim().Split(' ').Last().TrimEnd('=');
+            return given == key.FingerPrintSHA256.TrimEnd('=') || string.Equals(given, key.FingerPrintMD5, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>

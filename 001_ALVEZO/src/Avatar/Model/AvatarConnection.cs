@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Reflection;
@@ -15,9 +16,12 @@ namespace ALVEZO.Avatar.Model
         public AvatarConnection()
         {
             this.SuppressMessages = false;
+            this.SshHostKeyFingerprint = ConfigurationManager.AppSettings["SshHostKeyFingerprint"];
         }
 
         public string HostName { get; set; }
+
+        public string SshHostKeyFingerprint { get; set; } // the device's host key, which the program's .config gives
 
         public bool SuppressMessages { get; set; } // suppress unwanted message boxes
 
@@ -60,7 +64,7 @@ namespace ALVEZO.Avatar.Model
                             HostName = this.HostName,
                             UserName = "root",
                             Password = "", // we don't need a password - we use the PPK in the client
-                            GiveUpSecurityAndAcceptAnySshHostKey = true,
+                            SshHostKeyFingerprint = this.SshHostKeyFingerprint,
                             Timeout = new TimeSpan(0, 30, 0), // I have observed a sporadic issue where commands started taking 15 seconds to execute (vs less than 5 ms normally)
                             SshPrivateKeyPath = AvatarConnection.PPKPath,
                         };
@@ -80,6 +84,7 @@ namespace ALVEZO.Avatar.Model
             catch (Exception e)
             {
                 this.LogError(e);
+                this.Disconnect(); // a session that did not open is not kept
                 success = false;
             }
 
@@ -340,7 +345,7 @@ namespace ALVEZO.Avatar.Model
                     HostName = this.HostName,
                     UserName = "root",
                     Password = "", // we don't need a password - we use the PPK in the client
-                    GiveUpSecurityAndAcceptAnySshHostKey = true,
+                    SshHostKeyFingerprint = this.SshHostKeyFingerprint,
                     Timeout = new TimeSpan(0, 0, 15), // connection timeout
                     SshPrivateKeyPath = AvatarConnection.PPKPath
                 };

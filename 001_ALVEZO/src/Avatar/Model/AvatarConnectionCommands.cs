@@ -642,6 +642,7 @@ namespace ALVEZO.Avatar.Model
 		{
 			// Starts as failure; only a satisfied comparison replaces it with the element itself.
 			XmlElement retNextElement = null;
+			AvatarConnectionRunState runState = this.RunState;
 
 			//Check is correct element
 			if (versionElement.Name == VERSION_CHECK_ELEMENT_NAME)
@@ -657,7 +658,7 @@ namespace ALVEZO.Avatar.Model
 					int versionReq = 0;
 
 					// A non-numeric value leaves RunState unchanged here, but it is still treated
-					// as a failed check below.
+					// as a failed check below, which sets RunState only when the failure stops the run.
 					if (Int32.TryParse(TestingValue, out versionReq))
 					{
 						string txt = connection.ExecuteCommandWithOutput("more /settings-default/version");
@@ -721,6 +722,12 @@ namespace ALVEZO.Avatar.Model
 				//Failure
 				retNextElement = HandleStopOnError(versionElement);
 				connection.LogMessage("Version Check Error");
+
+				// A failure that stopOnError="false" lets pass leaves the run's state as it was
+				if (retNextElement != null)
+				{
+					this.RunState = runState;
+				}
 			}
 
 			return retNextElement;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -19,6 +20,7 @@ namespace ALVEZO.Avatar.Model
         public AvatarConnection()
         {
             SuppressMessages = false;
+            SshHostKeyFingerprint = ConfigurationManager.AppSettings["SshHostKeyFingerprint"];
         }
 
         /// <summary>
@@ -47,6 +49,11 @@ namespace ALVEZO.Avatar.Model
         public bool SuppressMessages { get; set; }
 
         /// <summary>
+        /// Gets/sets the device's host key, which the program's .config gives
+        /// </summary>
+        public string SshHostKeyFingerprint { get; set; }
+
+        /// <summary>
         /// Connects to the host
         /// </summary>
         /// <returns></returns>
@@ -71,7 +78,7 @@ namespace ALVEZO.Avatar.Model
                             HostName = HostName,
                             UserName = "root",
                             Password = "",
-                            GiveUpSecurityAndAcceptAnySshHostKey = true,
+                            SshHostKeyFingerprint = SshHostKeyFingerprint,
                             Timeout = new TimeSpan(0, 30, 0),
                             SshPrivateKeyPath = PPKPath
                         };
@@ -91,6 +98,7 @@ namespace ALVEZO.Avatar.Model
             catch (Exception ex)
             {
                 LogError(ex);
+                Disconnect(); // a session that did not open is not kept
                 ret = false;
             }
 
@@ -355,7 +363,7 @@ namespace ALVEZO.Avatar.Model
                     HostName = HostName,
                     UserName = "root",
                     Password = "",
-                    GiveUpSecurityAndAcceptAnySshHostKey = true,
+                    SshHostKeyFingerprint = SshHostKeyFingerprint,
                     Timeout = new TimeSpan(0, 0, 15),
                     SshPrivateKeyPath = PPKPath
                 };

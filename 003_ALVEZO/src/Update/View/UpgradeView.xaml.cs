@@ -94,11 +94,12 @@ namespace ALVEZO.Update.View
         /// </summary>
         public void Closing()
         {
-            if (this.runThread != null)
+            Thread thread = this.runThread; // Run's finally block clears the field when it ends
+            if (thread != null)
             {
                 // Thread.Abort raises ThreadAbortException inside Run, so its finally block still
                 // removes the key file and disconnects.
-                this.runThread.Abort();
+                thread.Abort();
                 this.runThread = null;
             }
         }
@@ -162,9 +163,9 @@ namespace ALVEZO.Update.View
                 TextBox textBox = sender as TextBox;
                 if (textBox != null)
                 {
-                    string text = textBox.Text;
-                    // The new character goes in at the caret rather than at the end, so "12" with
-                    // the caret after "1" and input "5" is checked as "152".
+                    // The new character replaces any selected text and goes in at the caret rather
+                    // than at the end, so "12" with the caret after "1" and input "5" is checked as "152".
+                    string text = textBox.Text.Remove(textBox.SelectionStart, textBox.SelectionLength);
                     if (textBox.SelectionStart < text.Length)
                     {
                         text = text.Substring(0, textBox.SelectionStart) + e.Text + text.Substring(textBox.SelectionStart);
@@ -327,17 +328,16 @@ namespace ALVEZO.Update.View
                                 textBox.FontWeight = FontWeights.Bold;
                             }
 
-                            // The binding is made only when the parameter already has a value; an
-                            // empty parameter gets a box that writes nothing back to it.
+                            Binding binding = new Binding();
+                            binding.Source = parameter;
+                            binding.Path = new PropertyPath("Value");
+                            binding.Mode = BindingMode.TwoWay;
+                            binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
+                            BindingOperations.SetBinding(textBox, TextBox.TextProperty, binding);
+
+                            // The box is sized to the starting value only when the parameter has one.
                             if (!string.IsNullOrEmpty(parameter.Value))
                             {
-                                Binding binding = new Binding();
-                                binding.Source = parameter;
-                                binding.Path = new PropertyPath("Value");
-                                binding.Mode = BindingMode.TwoWay;
-                                binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
-                                BindingOperations.SetBinding(textBox, TextBox.TextProperty, binding);
-
                                 FormattedText text = new FormattedText(parameter.Value, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface(textBox.FontFamily, textBox.FontStyle, textBox.FontWeight, textBox.FontStretch), textBox.FontSize, Brushes.Black, new NumberSubstitution(), TextFormattingMode.Display);
                                 // The box width is the measured width of the starting value plus
                                 // 20, so a value measuring 100 gives a box 120 wide.

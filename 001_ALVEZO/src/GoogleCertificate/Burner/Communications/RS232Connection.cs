@@ -237,10 +237,11 @@ namespace ALVEZO.GoogleCertificate.Burner.Communications
         /// </summary>
         public void Read()
         {
+            SerialPort port = this.serialPort;
             while (true)
             {
-                // if we've been asked to stop do it ...
-                if (this.stopThread == true)
+                // if we've been asked to stop, or a reconnect has replaced our port, do it ...
+                if (this.stopThread == true || port != this.serialPort)
                 {
                     break;
                 }

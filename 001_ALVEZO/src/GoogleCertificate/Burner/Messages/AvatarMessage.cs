@@ -157,7 +157,9 @@ namespace ALVEZO.GoogleCertificate.Burner.Messages
             switch (this.MessageType)
             {
                 case AvatarMessageType.Message:
-                    byteArray = this.data;
+                    // only the bytes received so far
+                    byteArray = new byte[this.data_idx];
+                    Array.Copy(this.data, byteArray, this.data_idx);
                     break;
 
                 case AvatarMessageType.TryLogin:

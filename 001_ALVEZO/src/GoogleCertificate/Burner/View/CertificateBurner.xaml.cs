@@ -106,6 +106,10 @@ namespace ALVEZO.GoogleCertificate.Burner.View
         Application.Current.Dispatcher.Invoke((Action)(() =>
           {
               this.connecting = false;
+              // connect_Click hid the button and locked the port and rate while connecting
+              this.connect.Visibility = Visibility.Visible;
+              this.comPort.IsEnabled = true;
+              this.baudRate.IsEnabled = true;
               this.ReviewControls();
               this.loginTimer.Start();
               this.loginAttempt = 0;
@@ -527,6 +531,7 @@ namespace ALVEZO.GoogleCertificate.Burner.View
         this.connecting = false; // do not change this, false assumed to enable buttons
         if (Connection.Connected)
         {
+          this.connectedPort = null; // the user disconnected, so the port timer does not reconnect
           Connection.Disconnect();
         }
         else

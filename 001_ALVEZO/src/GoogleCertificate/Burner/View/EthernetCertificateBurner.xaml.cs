@@ -51,9 +51,10 @@ namespace ALVEZO.GoogleCertificate.Burner.View
 
         public void Window_Closing()
         {
-            if (runThread != null)
+            Thread thread = runThread; // Run clears the field when it ends
+            if (thread != null)
             {
-                runThread.Abort();
+                thread.Abort();
             }
         }
 
@@ -68,7 +69,7 @@ namespace ALVEZO.GoogleCertificate.Burner.View
                         string[] multiline = message.Split(separator, StringSplitOptions.RemoveEmptyEntries);
                         if (multiline.Count() > 1)
                         {
-                            for (int i = multiline.Count() - 1; i >= 0; --i)
+                            for (int i = 0; i < multiline.Count(); ++i)
                             {
                                 logMessages.Add(multiline[i]);
                             }
@@ -151,12 +152,12 @@ namespace ALVEZO.GoogleCertificate.Burner.View
                                 {
                                     parameter.Value = certstring;           // replace the placeholder with our cert
                                 }
+                                commands.ExecuteAll();          // go do everything
                             }
                             else
                             {
                                 LogMessage("Error: Unable to locate encrypted key for " + device);
                             }
-                            commands.ExecuteAll();          // go do everything
                         }
                     }
                     else
@@ -195,9 +196,10 @@ namespace ALVEZO.GoogleCertificate.Burner.View
 
         private void abort_Click(object sender, System.Windows.RoutedEventArgs e)
         {
-            if (this.runThread != null)
+            Thread thread = this.runThread; // Run clears the field when it ends
+            if (thread != null)
             {
-                this.runThread.Abort();
+                thread.Abort();
             }
         }
 

@@ -394,6 +394,12 @@ namespace ALVEZO.SerialNumber.Burner.Communications
                     }
 
                     LogMessage("RETRY: " + message);
+
+                    // A port that could not be opened is tried again
+                    if (!Connected)
+                    {
+                        this.Connect();
+                    }
                 }
             }
             return ret;
@@ -432,9 +438,11 @@ namespace ALVEZO.SerialNumber.Burner.Communications
         /// </summary>
         public void Read()
         {
+            SerialPort port = serialPort;
             while (true)
             {
-                if (stopThread)
+                // Stop when asked to, or when a reconnect has replaced our port with a new one
+                if (stopThread || port != serialPort)
                 {
                     break;
                 }

@@ -156,7 +156,9 @@ namespace ALVEZO.SerialNumber.Burner.Messages
             {
                 case AvatarMessageType.Message:
                 {
-                    result = data;
+                    // only the bytes received so far
+                    result = new byte[data_idx];
+                    Array.Copy(data, result, data_idx);
                     break;
                 }
                 case AvatarMessageType.Command:

@@ -35,6 +35,7 @@ namespace ALVEZO.SerialNumber.Burner.Model
         {
             DataFile d = GetInstance();
             if (d.File != null) d.File.Close();
+            d.File = null;
         }
 
 
@@ -277,6 +278,7 @@ namespace ALVEZO.SerialNumber.Burner.Model
             if (d.File != null)
             {
                 d.File.Close();
+                d.File = null;
             }
 
             try

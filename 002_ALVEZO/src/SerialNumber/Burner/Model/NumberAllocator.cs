@@ -52,23 +52,9 @@ namespace ALVEZO.SerialNumber.Burner.Model
             string header = headerInfo.Item1;
             int headerRecordCount = headerInfo.Item2;
             byte[] buffer = new byte[4];
-            // The in-use count is read before the header is rewritten, because it tells how many
-            // records to skip.
+            // The in-use count is read from the header, because it tells how many records to
+            // skip; ReadHeader leaves the position on the first record's length prefix.
             int recordsInUse = Convert.ToInt32(header.Substring(152, 4).Trim());
-
-            //overwrite the number of records allocated in the header
-            DataFile.GetInstance().RecordsAllocated = DataFile.GetInstance().RecordsAllocated + this.Count;
-            // Header characters 152-155 hold RecordsAllocated as four digits. For example, 120 is
-            // written as "0120".
-            string part1 = header.Substring(0, 152);
-            int val = DataFile.GetInstance().RecordsAllocated;
-            string part3 = header.Substring(156);
-            header = part1 + val.ToString("D4") + part3;
-            // Offset 4 skips the length prefix. ASCII writes one byte per char, so after the flush
-            // the position sits on the first record's length prefix.
-            InputStream.Seek(4, SeekOrigin.Begin);
-            sw.Write(header);
-            sw.Flush();
 
             // A result of zero means there are no records, and the loop below never runs.
             int numRead = InputStream.Read(buffer, 0, 4);
@@ -79,7 +65,8 @@ namespace ALVEZO.SerialNumber.Burner.Model
                 headerRecordCount = BitConverter.ToInt32(buffer, 0);
                 byte[] recordHeaderBuffer = new byte[headerRecordCount];
                 InputStream.Read(recordHeaderBuffer, 0, headerRecordCount);
-                InputStream.Read(buffer, 0, 4);
+                // zero at the end of the file, when every record is in use
+                numRead = InputStream.Read(buffer, 0, 4);
             }
 
             int count = 0;
@@ -159,6 +146,19 @@ namespace ALVEZO.SerialNumber.Burner.Model
                     break;
                 }
             }
+
+            //overwrite the number of records allocated in the header with those reserved
+            DataFile.GetInstance().RecordsAllocated = DataFile.GetInstance().RecordsAllocated + count;
+            // Header characters 152-155 hold RecordsAllocated as four digits. For example, 120 is
+            // written as "0120".
+            string part1 = header.Substring(0, 152);
+            int val = DataFile.GetInstance().RecordsAllocated;
+            string part3 = header.Substring(156);
+            header = part1 + val.ToString("D4") + part3;
+            // Offset 4 skips the length prefix; ASCII writes one byte per char.
+            InputStream.Seek(4, SeekOrigin.Begin);
+            sw.Write(header);
+            sw.Flush();
             // Flush(true) pushes the data through to disk before Complete is raised.
             outputStream.Flush(true);
             outputStream.Close();

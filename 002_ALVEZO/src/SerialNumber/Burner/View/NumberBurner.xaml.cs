@@ -49,9 +49,10 @@ namespace ALVEZO.SerialNumber.Burner.View
 		/// </summary>
 		public void Closing()
 		{
-			if(runThread != null)
+			Thread thread = runThread; // Run clears the field when it ends
+			if(thread != null)
 			{
-				runThread.Abort();
+				thread.Abort();
 				runThread = null;
 			}
 			if(connection != null)
