@@ -113,7 +113,7 @@ namespace ALVEZO.Update
 
         private void LoadEmbeddedResources()
         {
-            string suffix = string.Empty;
+            string resourceName = string.Empty;
             System.IO.Stream stream = null;
             Assembly myAssembly = Assembly.GetExecutingAssembly();
             // The simple name is the text before the first comma, e.g. "ALVEZO.Update,
@@ -128,8 +128,8 @@ namespace ALVEZO.Update
             {
                 if (!File.Exists(DirectoryName + "\\" + file))
                 {
-                    suffix = section + "." + file;
-                    stream = myAssembly.GetManifestResourceStream(suffix);
+                    resourceName = section + "." + file;
+                    stream = myAssembly.GetManifestResourceStream(resourceName);
                     stream.Seek(0, SeekOrigin.Begin);
                     // CreateNew throws if the file appears after the existence check.
                     FileStream f = new FileStream(DirectoryName + "\\" + file, FileMode.CreateNew);
@@ -144,8 +144,8 @@ namespace ALVEZO.Update
             AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(CurrentDomain_AssemblyResolve);
 
             section = namespacePath + ".images";
-            suffix = section + ".AlvezoSplashScreen.png";
-            stream = myAssembly.GetManifestResourceStream(suffix);
+            resourceName = section + ".AlvezoSplashScreen.png";
+            stream = myAssembly.GetManifestResourceStream(resourceName);
             if (stream != null)
             {
                 stream.Seek(0, SeekOrigin.Begin);

@@ -214,7 +214,7 @@ namespace ALVEZO.Update.View
         /// <summary>
         ///  Handle key presses (jump left or right or period) in the IP address boxes
         /// </summary>
-        private void IPField__PreviewKeyDown(object sender, KeyEventArgs e)
+        private void IPField_PreviewKeyDown(object sender, KeyEventArgs e)
         {
             TextBox textBox = sender as TextBox;
             if (textBox != null)

@@ -216,25 +216,25 @@ namespace ALVEZO.SerialNumber.Burner.Messages
                 }
                 case AvatarMessageType.CopyCertificate:
                 {
-                    string dd = DataFile.GetInstance().DeviceName;
-                    int idx = dd.IndexOf(" (");
+                    string device = DataFile.GetInstance().DeviceName;
+                    int idx = device.IndexOf(" (");
                     if(idx > -1)
                     {
-                        dd = dd.Substring(0, idx);
+                        device = device.Substring(0, idx);
                     }
                     var assembly = Assembly.GetExecutingAssembly();
 
-                    var resourceName = "ALVEZO.SerialNumber.Burner.Certificate." + dd + ".key.encrypted";
-                    string data = string.Empty;
+                    var resourceName = "ALVEZO.SerialNumber.Burner.Certificate." + device + ".key.encrypted";
+                    string certstring = string.Empty;
                     using (Stream stream = assembly.GetManifestResourceStream(resourceName))
                     {
                         using (StreamReader reader = new StreamReader(stream))
                         {
-                            data = reader.ReadToEnd();
+                            certstring = reader.ReadToEnd();
                         }
                     }
                     
-                    string cmd = "echo '" + data + "' > Device.key.encrypted" + Environment.NewLine;
+                    string cmd = "echo '" + certstring + "' > Device.key.encrypted" + Environment.NewLine;
                     result = Encoding.ASCII.GetBytes(cmd);
                     break;
                 }

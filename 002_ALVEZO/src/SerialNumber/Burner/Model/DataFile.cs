@@ -125,9 +125,9 @@ namespace ALVEZO.SerialNumber.Burner.Model
                 int numRead = dataFile.File.Read(sizeBuffer, 0, 4);
                 while (numRead > 0)
                 {
-                    int headerRecordCount = BitConverter.ToInt32(sizeBuffer, 0);
-                    byte[] recordBuffer = new byte[headerRecordCount];
-                    dataFile.File.Read(recordBuffer, 0, headerRecordCount);
+                    int recordSize = BitConverter.ToInt32(sizeBuffer, 0);
+                    byte[] recordBuffer = new byte[recordSize];
+                    dataFile.File.Read(recordBuffer, 0, recordSize);
                     string data = Encoding.ASCII.GetString(recordBuffer);
                     DataRecord record = DataRecord.FromString(data);
                     if (record.MY == MY
@@ -173,9 +173,9 @@ namespace ALVEZO.SerialNumber.Burner.Model
                 int numRead = dataFile.File.Read(sizeBuffer, 0, 4);
                 while (numRead > 0)
                 {
-                    int headerRecordCount = BitConverter.ToInt32(sizeBuffer, 0);
-                    byte[] recordBuffer = new byte[headerRecordCount];
-                    dataFile.File.Read(recordBuffer, 0, headerRecordCount);
+                    int recordSize = BitConverter.ToInt32(sizeBuffer, 0);
+                    byte[] recordBuffer = new byte[recordSize];
+                    dataFile.File.Read(recordBuffer, 0, recordSize);
                     string data = Encoding.ASCII.GetString(recordBuffer);
                     DataRecord record = DataRecord.FromString(data);
                     if (record.MY == MY
@@ -217,9 +217,9 @@ namespace ALVEZO.SerialNumber.Burner.Model
                 int numRead = dataFile.File.Read(sizeBuffer, 0, 4);
                 while (numRead > 0)
                 {
-                    int headerRecordCount = BitConverter.ToInt32(sizeBuffer, 0);
-                    byte[] recordBuffer = new byte[headerRecordCount];
-                    dataFile.File.Read(recordBuffer, 0, headerRecordCount);
+                    int recordSize = BitConverter.ToInt32(sizeBuffer, 0);
+                    byte[] recordBuffer = new byte[recordSize];
+                    dataFile.File.Read(recordBuffer, 0, recordSize);
                     string data = Encoding.ASCII.GetString(recordBuffer);
                     DataRecord record = DataRecord.FromString(data);
                     // This is a suffix match: "34" matches "0001234", and an empty string matches

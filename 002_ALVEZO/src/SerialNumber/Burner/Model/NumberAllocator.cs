@@ -50,7 +50,6 @@ namespace ALVEZO.SerialNumber.Burner.Model
             StreamWriter sw = new StreamWriter(InputStream, Encoding.ASCII);
             Tuple<string, int> headerInfo = DataFile.ReadHeader();
             string header = headerInfo.Item1;
-            int headerRecordCount = headerInfo.Item2;
             byte[] buffer = new byte[4];
             // The in-use count is read from the header, because it tells how many records to
             // skip; ReadHeader leaves the position on the first record's length prefix.
@@ -62,9 +61,9 @@ namespace ALVEZO.SerialNumber.Burner.Model
             //skip used records
             for (int i = 0; i < recordsInUse; i++)
             {
-                headerRecordCount = BitConverter.ToInt32(buffer, 0);
-                byte[] recordHeaderBuffer = new byte[headerRecordCount];
-                InputStream.Read(recordHeaderBuffer, 0, headerRecordCount);
+                int recordSize = BitConverter.ToInt32(buffer, 0);
+                byte[] recordBuffer = new byte[recordSize];
+                InputStream.Read(recordBuffer, 0, recordSize);
                 // zero at the end of the file, when every record is in use
                 numRead = InputStream.Read(buffer, 0, 4);
             }
@@ -72,9 +71,9 @@ namespace ALVEZO.SerialNumber.Burner.Model
             int count = 0;
             while (numRead > 0)
             {
-                headerRecordCount = BitConverter.ToInt32(buffer, 0);
-                byte[] recordBuffer = new byte[headerRecordCount];
-                InputStream.Read(recordBuffer, 0, headerRecordCount);
+                int recordSize = BitConverter.ToInt32(buffer, 0);
+                byte[] recordBuffer = new byte[recordSize];
+                InputStream.Read(recordBuffer, 0, recordSize);
                 string data = Encoding.ASCII.GetString(recordBuffer);
 
                 //write the destination file
@@ -206,9 +205,9 @@ namespace ALVEZO.SerialNumber.Burner.Model
             //read and process records
             for (int i = 0; i < DataFile.GetInstance().Count; i++)
             {
-                headerSize = BitConverter.ToInt32(buffer, 0);
-                byte[] recordBuffer = new byte[headerSize];
-                InputStream.Read(recordBuffer, 0, headerSize);
+                int recordSize = BitConverter.ToInt32(buffer, 0);
+                byte[] recordBuffer = new byte[recordSize];
+                InputStream.Read(recordBuffer, 0, recordSize);
                 string data = Encoding.ASCII.GetString(recordBuffer);
                 DataRecord record = DataRecord.FromString(data);
 

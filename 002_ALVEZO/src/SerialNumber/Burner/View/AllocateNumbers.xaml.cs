@@ -36,7 +36,7 @@ namespace ALVEZO.SerialNumber.Burner.View
 		{
 			if(DataFile.IsOpen())
 			{
-				int record = 0;
+				int count = 0;
 				exportProgress.Content = "Processing...";
 				OpenFileDialog sfd = new OpenFileDialog();
 				sfd.Title = "Export Serial Numbers";
@@ -44,10 +44,10 @@ namespace ALVEZO.SerialNumber.Burner.View
 				sfd.FileName = DataFile.GetInstance().DeviceName + "_" + DataFile.GetInstance().StartNumber.ToString("D7") + "-" + DataFile.GetInstance().EndNumber.ToString("D7") + ".csv";
 				if(sfd.ShowDialog() == System.Windows.Forms.DialogResult.OK)
 				{
-					if(int.TryParse(numberToAllocate.Text, out record))
+					if(int.TryParse(numberToAllocate.Text, out count))
 					{
-						record = Math.Min(record, DataFile.GetInstance().RecordsAvailable);
-						DataFile.GenerateSerialNumbers(sfd.FileName, record, generateNumber.IsChecked.Value, generateMACAddress.IsChecked.Value, ExportProgress, ExportComplete);
+						count = Math.Min(count, DataFile.GetInstance().RecordsAvailable);
+						DataFile.GenerateSerialNumbers(sfd.FileName, count, generateNumber.IsChecked.Value, generateMACAddress.IsChecked.Value, ExportProgress, ExportComplete);
 					}
 				}
 			}
