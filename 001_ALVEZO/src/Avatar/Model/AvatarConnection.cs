@@ -29,15 +29,11 @@ namespace ALVEZO.Avatar.Model
         {
             get
             {
-                string PPKPath;
-
                 // setup WinSCP DLL and runtime PPK
                 var assembly = Assembly.GetExecutingAssembly();
 
                 System.IO.FileInfo filePathInfo = new System.IO.FileInfo(assembly.Location);
-                PPKPath = filePathInfo.DirectoryName + "\\WINSCParc.dll"; //eg. c:\DirTools.Deploy\WINSCParc.dll
-
-                return PPKPath;
+                return filePathInfo.DirectoryName + "\\WINSCParc.dll"; //eg. c:\DirTools.Deploy\WINSCParc.dll
             }
         }
 

@@ -191,9 +191,8 @@ namespace ALVEZO.GoogleCertificate.Burner.Communications
 
                 this.OnConnected?.Invoke(this, new EventArgs());
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                string err = e.Message;
             }
         }
 
@@ -266,9 +265,8 @@ namespace ALVEZO.GoogleCertificate.Burner.Communications
                 catch (TimeoutException)
                 {
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
-                    string err = e.Message;
                     this.avatarMessage.Initialise();
                 }
             }

@@ -161,9 +161,6 @@ namespace ALVEZO.SerialNumber.Burner.Communications
                 readThread = new Thread(Read);
                 readThread.Start();
 
-                BaudRate = BaudRate;
-                ComPort = ComPort;
-
                 AvatarMessage login = new AvatarMessage(AvatarMessageType.Command);
                 login.Command = "root";
                 Send(login);
@@ -178,9 +175,7 @@ namespace ALVEZO.SerialNumber.Burner.Communications
             }
             catch (Exception ex)
             {
-                var message = ex.Message;
-
-                LogMessage(message);
+                LogMessage(ex.Message);
             }
 
             return ret;
@@ -472,10 +467,8 @@ namespace ALVEZO.SerialNumber.Burner.Communications
                 catch (TimeoutException)
                 {
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    var message = ex.Message;
-
                     // Re-initialise
                     avatarMessage.Initialise();
                 }

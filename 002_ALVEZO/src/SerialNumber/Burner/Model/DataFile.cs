@@ -350,7 +350,7 @@ namespace ALVEZO.SerialNumber.Burner.Model
                 int numBytes = BitConverter.ToInt32(buffer, 0);
                 byte[] headerBuffer = new byte[numBytes];
                 d.File.Read(headerBuffer, 0, numBytes);
-                result = Tuple.Create<string, int>(Encoding.ASCII.GetString(headerBuffer), numBytes);
+                result = Tuple.Create(Encoding.ASCII.GetString(headerBuffer), numBytes);
             }
             return result;
         }
@@ -368,7 +368,6 @@ namespace ALVEZO.SerialNumber.Burner.Model
             DataFile dataFile = GetInstance();
             if (dataFile.File != null)
             {
-                long cursorPosn = dataFile.File.Position;
                 StreamWriter stream = new StreamWriter(dataFile.File, Encoding.ASCII);
                 string date = DateTime.Now.ToString("ddMMyyyy-HHmm");
                 date += Environment.NewLine;

@@ -80,7 +80,7 @@ namespace ALVEZO.SerialNumber.Burner.Model
                 data = data.Substring(0, 19) + this.MY.Substring(0, 2) + data.Substring(21);
                 // Steps back over the record just read so the write replaces it in place. This
                 // works because ASCII length equals byte length.
-                InputStream.Seek((long)(data.Length * -1), SeekOrigin.Current);
+                InputStream.Seek(data.Length * -1, SeekOrigin.Current);
                 sw.Write(data);
                 sw.Flush();
 
@@ -219,7 +219,7 @@ namespace ALVEZO.SerialNumber.Burner.Model
                         // Two spaces restore the blank MY, so the record no longer matches any
                         // month.
                         data = data.Substring(0, 19) + "  " + data.Substring(21);
-                        InputStream.Seek((long)(data.Length * -1), SeekOrigin.Current);
+                        InputStream.Seek(data.Length * -1, SeekOrigin.Current);
                         sw.Write(data);
                         sw.Flush();
 
