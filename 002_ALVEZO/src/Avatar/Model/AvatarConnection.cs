@@ -30,9 +30,9 @@ namespace ALVEZO.Avatar.Model
         {
             get
             {
-                var info = Assembly.GetExecutingAssembly();
+                var assembly = Assembly.GetExecutingAssembly();
 
-                var assemblyFileInfo = new FileInfo(info.Location);
+                var assemblyFileInfo = new FileInfo(assembly.Location);
 
                 return assemblyFileInfo.DirectoryName + "\\WINSCParc.dll";
             }
@@ -257,17 +257,17 @@ namespace ALVEZO.Avatar.Model
         {
             if(!File.Exists(PPKPath))
             {
-                var info = Assembly.GetExecutingAssembly();
-                string name = info.FullName.Substring(0, info.FullName.IndexOf(","));
+                var assembly = Assembly.GetExecutingAssembly();
+                string name = assembly.FullName.Substring(0, assembly.FullName.IndexOf(","));
 
-                var assemblyFileInfo = new FileInfo(info.Location);
+                var assemblyFileInfo = new FileInfo(assembly.Location);
                 string assemblyFolder = assemblyFileInfo.DirectoryName;
 
                 var resourceName = name + ".WinSCP" + ".alvezo_debug_key.ppk";
 
                 if(!File.Exists(assemblyFolder + "\\" + "WinSCParc.dll"))
                 {
-                    Stream stream = info.GetManifestResourceStream(resourceName);
+                    Stream stream = assembly.GetManifestResourceStream(resourceName);
                     stream.Seek(0, SeekOrigin.Begin);
                     FileStream fileStream = new FileStream(assemblyFolder + "\\" + "WinSCParc.dll", FileMode.CreateNew);
                     stream.CopyTo(fileStream);
